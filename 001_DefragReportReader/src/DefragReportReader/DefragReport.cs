@@ -50,7 +50,7 @@ namespace DefragReportReader
 
             foreach (var folder in Directory.EnumerateDirectories(reportFolder, "*", SearchOption.TopDirectoryOnly))
             {
-                var reportFile = folder + ("\\report.oodagtdat");
+                var reportFile = Path.Combine(folder, "report.oodagtdat");
 
                 if (File.Exists(reportFile))
                 {
