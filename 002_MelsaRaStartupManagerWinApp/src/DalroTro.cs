@@ -119,6 +119,36 @@ namespace MelsaRa.StartupManager.WinApp
         }
 
         /// <summary>
+        /// Namen der Werte eines Schlüssels abfragen (leer, wenn er fehlt oder nicht lesbar ist)
+        /// </summary>
+        public static string[] GetValueNames(RegistryKey rk, string subKey)
+        {
+            try
+            {
+                return OpenKey(rk)?.OpenSubKey(subKey, false)?.GetValueNames() ?? Array.Empty<string>();
+            }
+            catch
+            {
+                return Array.Empty<string>();
+            }
+        }
+
+        /// <summary>
+        /// Namen der Unterschlüssel eines Schlüssels abfragen (leer, wenn er fehlt oder nicht lesbar ist)
+        /// </summary>
+        public static string[] GetSubKeyNames(RegistryKey rk, string subKey)
+        {
+            try
+            {
+                return OpenKey(rk)?.OpenSubKey(subKey, false)?.GetSubKeyNames() ?? Array.Empty<string>();
+            }
+            catch
+            {
+                return Array.Empty<string>();
+            }
+        }
+
+        /// <summary>
         /// Registry Wert abfragen, der im angebenenen Schlüssel gespeichert ist
         /// </summary>
         /// <param name="rk">Welche Hauptkategorie soll gelesen werden (Bsp.: Registry.CurrentConfig)</param>

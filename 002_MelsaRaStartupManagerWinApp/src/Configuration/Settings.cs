@@ -33,10 +33,22 @@ namespace MelsaRa.StartupManager.WinApp.Configuration
 
 
     // we need OriginWindowsApps because WindowsApps are handled as registry settings
+    [XmlIgnore]
     public List<OriginType> ShowOrigins { get; set; } = new List<OriginType>
     {
       OriginType.Registry, OriginType.FileSystem, OriginType.WindowsApps
     };
+
+    /// <summary>
+    /// ShowOrigins as stored: XmlSerializer would add a read list's items to the default list,
+    /// while an array is replaced.
+    /// </summary>
+    [XmlArray(nameof(ShowOrigins))]
+    public OriginType[] ShowOriginsStored
+    {
+      get => ShowOrigins.ToArray();
+      set => ShowOrigins = new List<OriginType>(value);
+    }
 
     public bool IsOriginToBeShown(OriginType origin)
     {

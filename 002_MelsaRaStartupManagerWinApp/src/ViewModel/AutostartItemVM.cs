@@ -37,9 +37,9 @@ namespace MelsaRa.StartupManager.WinApp.ViewModel
                 int itemsAdded = 0;
                 foreach (var property in properties)
                 {
-                    if (ProfileItems.IsSeparator(property.Key) && !separatorAdded)
+                    if (ProfileItems.IsSeparator(property.Key))
                     {
-                        if (itemsAdded != 0)
+                        if (itemsAdded != 0 && !separatorAdded)
                         {
                             result.Add(new Info());
                             separatorAdded = true;

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace MelsaRa.StartupManager.WinApp
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace MelsaRa.StartupManager.WinApp.ViewModel
+{
+    public enum StartupModeSymbolType
+    {
+        Enabled,
+        Disabled,
+    }
+}
