@@ -39,6 +39,8 @@ namespace MelsaRa.StartupManager.WinApp
 
         public static string LoggingFilenamePath => Path.Combine(LoggingPath, LogFilename);
 
+        public static string SettingsFilenamePath => Path.Combine(StartupPath, "Settings.xml");
+
         /// <summary>
         /// The log name is the process name plus .log, so a process named X writes X.log in the
         /// base directory.

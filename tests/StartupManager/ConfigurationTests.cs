@@ -80,6 +80,27 @@ public class SettingsTests
     }
 
     [Fact]
+    public void LoadAndSave_DefaultsWithoutAFileAndReadBackWhatWasWritten()
+    {
+        var file = Path.Combine(Path.GetTempPath(), $"settings-{Guid.NewGuid():n}.xml");
+        var settings = Settings.Load(file);
+        Assert.Equal(Settings.ComponentTypeEnabledDefault, settings.ComponentTypeEnabled);
+
+        settings.FilterMicrosoftApps = true;
+        settings.Save(file);
+        try
+        {
+            var read = Settings.Load(file);
+            Assert.True(read.FilterMicrosoftApps);
+            Assert.Equal(Settings.ComponentTypeEnabledDefault, read.ComponentTypeEnabled);
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
+
+    [Fact]
     public void EnableOriginToBeShow_TwiceChangesNothingMore()
     {
         var settings = new Settings();

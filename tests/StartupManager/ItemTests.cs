@@ -1,5 +1,6 @@
 using MelsaRa.Shared.Lib.Base.Config;
 using MelsaRa.StartupManager.LibEngine.Logic;
+using MelsaRa.StartupManager.WinApp.Configuration;
 using MelsaRa.StartupManager.WinApp.Logic;
 using MelsaRa.StartupManager.WinApp.Properties;
 using MelsaRa.StartupManager.WinApp.Support;
@@ -157,5 +158,29 @@ public class ClipboardExTests
     public void SendTextToFile_PathThatCannotBeWritten_ReturnsFalse()
     {
         Assert.False(ClipboardEx.SendTextToFile("text", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "out.txt")));
+    }
+}
+
+public class AutostartItemListVMTests
+{
+    [Fact]
+    public void Fill_ShowsTheShownOriginsLessMicrosoftsOwnWhenFiltered()
+    {
+        var entries = new[]
+        {
+            new AutostartItem(OriginType.Registry, StartupModeType.Logon, "") { DisplayName = "Tool" },
+            new AutostartItem(OriginType.Registry, StartupModeType.Logon, "") { DisplayName = "OneDrive", Publisher = "Microsoft Corporation" },
+            new AutostartItem(OriginType.Service, StartupModeType.Automatic, "") { DisplayName = "Spooler" },
+        };
+        var list = new AutostartItemListVM();
+
+        list.Fill(entries, new Settings { FilterMicrosoftApps = true });
+        Assert.Equal(new[] { "Tool" }, list.Items.Select(item => item.Name));
+        Assert.Equal(1, list.ItemCount);
+
+        list.Fill(entries, new Settings { ShowOrigins = new List<OriginType> { OriginType.Service, OriginType.Registry } });
+        Assert.Equal(new[] { "Tool", "OneDrive", "Spooler" }, list.Items.Select(item => item.Name));
+        list.Items[2].Selected = true;
+        Assert.Equal(1, list.SelectedCount);
     }
 }

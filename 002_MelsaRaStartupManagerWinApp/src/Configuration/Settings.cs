@@ -6,6 +6,7 @@
  */
 using MelsaRa.StartupManager.LibEngine.Logic;
 using System.Collections.Generic;
+using System.IO;
 using System.Xml.Serialization;
 
 
@@ -48,6 +49,24 @@ namespace MelsaRa.StartupManager.WinApp.Configuration
     {
       get => ShowOrigins.ToArray();
       set => ShowOrigins = new List<OriginType>(value);
+    }
+
+    /// <summary>
+    /// Reads the settings file; without one the defaults apply, with the default component types.
+    /// </summary>
+    public static Settings Load(string filePath)
+    {
+      if (!File.Exists(filePath))
+        return new Settings { ComponentTypeEnabled = ComponentTypeEnabledDefault };
+
+      using var stream = File.OpenRead(filePath);
+      return (Settings)new XmlSerializer(typeof(Settings)).Deserialize(stream);
+    }
+
+    public void Save(string filePath)
+    {
+      using var stream = File.Create(filePath);
+      new XmlSerializer(typeof(Settings)).Serialize(stream, this);
     }
 
     public bool IsOriginToBeShown(OriginType origin)

@@ -90,5 +90,19 @@ namespace MelsaRa.StartupManager.WinApp.Properties {
         public static string ChangeStartupDialog_StartupMode => ResourceManager.GetString("ChangeStartupDialog_StartupMode", resourceCulture);
         public static string Dialog_OK => ResourceManager.GetString("Dialog_OK", resourceCulture);
         public static string Dialog_Cancel => ResourceManager.GetString("Dialog_Cancel", resourceCulture);
+        public static string MainWindow_LastBoot => ResourceManager.GetString("MainWindow_LastBoot", resourceCulture);
+        public static string MainWindow_Origins => ResourceManager.GetString("MainWindow_Origins", resourceCulture);
+        public static string MainWindow_Count => ResourceManager.GetString("MainWindow_Count", resourceCulture);
+        public static string Column_Name => ResourceManager.GetString("Column_Name", resourceCulture);
+        public static string Column_Origin => ResourceManager.GetString("Column_Origin", resourceCulture);
+        public static string Column_StartupMode => ResourceManager.GetString("Column_StartupMode", resourceCulture);
+        public static string Column_Status => ResourceManager.GetString("Column_Status", resourceCulture);
+        public static string Column_Enabled => ResourceManager.GetString("Column_Enabled", resourceCulture);
+        public static string Column_Selected => ResourceManager.GetString("Column_Selected", resourceCulture);
+        public static string Toolbar_Copy => ResourceManager.GetString("Toolbar_Copy", resourceCulture);
+        public static string Toolbar_Notepad => ResourceManager.GetString("Toolbar_Notepad", resourceCulture);
+        public static string Toolbar_Save => ResourceManager.GetString("Toolbar_Save", resourceCulture);
+        public static string Toolbar_Delete => ResourceManager.GetString("Toolbar_Delete", resourceCulture);
+        public static string SaveDialog_Filter => ResourceManager.GetString("SaveDialog_Filter", resourceCulture);
     }
 }
