@@ -27,15 +27,15 @@ namespace WinREsupport
     }
 
     /// <summary>
-    /// A disk, from the WMI class MSFT_Disk of the storage provider; Signature is set for MBR disks
-    /// and Guid for GPT disks.
+    /// A disk, from the WMI class MSFT_Disk of the storage provider; Guid is set for GPT disks only,
+    /// and Signature is 0 for them, as ReAgent.xml's id of a GPT disk is.
     /// </summary>
     public class Disk
     {
         internal const string StorageScope = @"root\Microsoft\Windows\Storage";
 
         public uint Number { get; init; }
-        public uint? Signature { get; init; }
+        public uint Signature { get; init; }
         public string? Guid { get; init; }
 
         public static IEnumerable<Disk> GetInstances()
@@ -46,7 +46,7 @@ namespace WinREsupport
                 yield return new Disk
                 {
                     Number = (uint)disk["Number"],
-                    Signature = (uint?)disk["Signature"],
+                    Signature = (uint?)disk["Signature"] ?? 0,
                     Guid = (string?)disk["Guid"],
                 };
             }
