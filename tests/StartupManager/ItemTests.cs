@@ -184,3 +184,46 @@ public class AutostartItemListVMTests
         Assert.Equal(1, list.SelectedCount);
     }
 }
+
+[Collection(WorkingDirectoryCollection.Name)]
+public class ScheduledTaskTests
+{
+    /// <summary>
+    /// Windows keeps each task as UTF-16 XML, without an extension, under System32\Tasks.
+    /// </summary>
+    private static void WriteTask(string name, string triggers, string command, string arguments, bool enabled = true)
+    {
+        var path = Path.Combine("Tasks", name);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, $"""
+            <?xml version="1.0" encoding="UTF-16"?>
+            <Task version="1.2" xmlns="http://schemas.microsoft.com/windows/2004/02/mit/task">
+              <Triggers>{triggers}</Triggers>
+              <Settings><Enabled>{(enabled ? "true" : "false")}</Enabled></Settings>
+              <Actions Context="Author"><Exec><Command>{command}</Command><Arguments>{arguments}</Arguments></Exec></Actions>
+            </Task>
+            """, System.Text.Encoding.Unicode);
+    }
+
+    [Fact]
+    public void GetItems_ReadsTheTaskFilesWithTheirModesAndSkipsOthers()
+    {
+        using var folder = new TempWorkingDirectory();
+        Environment.SetEnvironmentVariable("TASKS_VENDOR", @"C:\Program Files\Vendor");
+        WriteTask(Path.Combine("Vendor", "Updater"), "<CalendarTrigger><ScheduleByDay><DaysInterval>1</DaysInterval></ScheduleByDay></CalendarTrigger>",
+            @"%TASKS_VENDOR%\updater.exe", "/check /quiet");
+        WriteTask(Path.Combine("Vendor", "Sync", "Agent"), "<LogonTrigger />", @"""C:\Program Files\Vendor\agent.exe""", "--tray");
+        WriteTask("Cleanup", "<BootTrigger />", @"C:\Tools\cleanup.exe", "/all", enabled: false);
+        File.WriteAllText(Path.Combine("Tasks", "Vendor", "notes.txt"), "not a task");
+
+        var items = AutostartItem.GetItems(new[] { OriginType.TaskScheduler }).OrderBy(item => item.Name).ToList();
+
+        Assert.Equal(new[]
+        {
+            (@"\Cleanup", "Cleanup", StartupModeType.Disabled, false, @"C:\Tools\cleanup.exe", "/all"),
+            (@"\Vendor\Sync\Agent", "Agent", StartupModeType.Logon, true, @"C:\Program Files\Vendor\agent.exe", "--tray"),
+            (@"\Vendor\Updater", "Updater", StartupModeType.Daily, true, @"C:\Program Files\Vendor\updater.exe", "/check /quiet"),
+        }, items.Select(item => (item.Name, item.DisplayName, item.StartupMode, item.IsEnabled, item.InstalledLocation, item.ArgumentsLine)));
+        Assert.All(items, item => Assert.False(item.CanChangeState));
+    }
+}

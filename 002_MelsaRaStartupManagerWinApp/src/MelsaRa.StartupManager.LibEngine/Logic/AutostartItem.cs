@@ -1,6 +1,7 @@
 /*
- * One autostart entry and the engine's sources of them: the Run keys of HKCU and HKLM, whose
- * entries are switched off through Windows' own StartupApproved marks, and the services. A change
+ * One autostart entry and the engine's sources of them: the Run keys and the Startup folders of
+ * HKCU and HKLM, whose entries are switched off through Windows' own StartupApproved marks, the
+ * startup tasks of packaged apps, the services and the scheduled tasks' definition files. A change
  * of the startup mode or a delete is written straight back through DalroTro.
  */
 using System;
@@ -9,6 +10,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using MelsaRa.StartupManager.WinApp;
 using Microsoft.Win32;
 
@@ -18,7 +20,11 @@ namespace MelsaRa.StartupManager.LibEngine.Logic
     {
         private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
         private const string StartupApprovedRunKey = @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run";
+        private const string StartupApprovedStartupFolderKey = @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\StartupFolder";
         private const string ServicesKey = @"SYSTEM\CurrentControlSet\Services";
+        private const string AppStartupTasksKey = @"Software\Classes\Local Settings\Software\Microsoft\Windows\CurrentVersion\AppModel\SystemAppData";
+
+        private static readonly XNamespace TaskNamespace = "http://schemas.microsoft.com/windows/2004/02/mit/task";
 
         /// <summary>
         /// Indexed by a service's Start value.
@@ -84,7 +90,9 @@ namespace MelsaRa.StartupManager.LibEngine.Logic
         public bool IsRegistryEntry => Origin == OriginType.Registry || Origin == OriginType.WindowsApps;
         public bool IsWindowsApp => Origin == OriginType.WindowsApps;
         public bool IsValid => Validity == ValidityType.File;
-        public bool IsEnabled => IsRegistryEntry ? StartupMode == StartupModeType.Logon : StartupMode == StartupModeType.Automatic;
+        public bool IsEnabled => Origin == OriginType.TaskScheduler
+            ? !StartupMode.HasFlag(StartupModeType.Disabled)
+            : IsRegistryEntry ? StartupMode == StartupModeType.Logon : StartupMode == StartupModeType.Automatic;
         public bool CanChangeState => Hive != null && DalroTro.CheckWriteAccess(Hive, SubKey);
 
         /// <summary>
@@ -101,18 +109,36 @@ namespace MelsaRa.StartupManager.LibEngine.Logic
         }
 
         /// <summary>
-        /// Removes a Run entry and its StartupApproved mark; services and the other origins are
-        /// not deleted.
+        /// The key of the StartupApproved marks of a Run entry or a Startup folder's file.
+        /// </summary>
+        private string StartupApprovedKey => Origin == OriginType.FileSystem ? StartupApprovedStartupFolderKey : StartupApprovedRunKey;
+
+        /// <summary>
+        /// Removes a Run entry or a Startup folder's file, and its StartupApproved mark; services
+        /// and the other origins are not deleted.
         /// </summary>
         public bool Delete()
         {
-            if (Hive == null || Origin != OriginType.Registry)
+            if (Hive == null || (Origin != OriginType.Registry && Origin != OriginType.FileSystem))
                 return false;
-            if (!DalroTro.DeleteKey(Hive, SubKey, Name))
+            if (Origin == OriginType.Registry ? !DalroTro.DeleteKey(Hive, SubKey, Name) : !DeleteFile(InstalledLocation))
                 return false;
-            if (DalroTro.Read(Hive, StartupApprovedRunKey, Name) != null)
-                DalroTro.DeleteKey(Hive, StartupApprovedRunKey, Name);
+            if (DalroTro.Read(Hive, StartupApprovedKey, Name) != null)
+                DalroTro.DeleteKey(Hive, StartupApprovedKey, Name);
             return true;
+        }
+
+        private static bool DeleteFile(string path)
+        {
+            try
+            {
+                File.Delete(path);
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
         }
 
         /// <summary>
@@ -126,8 +152,8 @@ namespace MelsaRa.StartupManager.LibEngine.Logic
         }
 
         /// <summary>
-        /// The entries of the given origins; FileSystem, TaskScheduler and WindowsApps have no
-        /// source here and give none.
+        /// The entries of the given origins; the packaged apps' startup tasks (WindowsApps) are read
+        /// along with Registry.
         /// </summary>
         public static List<AutostartItem> GetItems(IEnumerable<OriginType> origins)
         {
@@ -136,10 +162,26 @@ namespace MelsaRa.StartupManager.LibEngine.Logic
             {
                 items.AddRange(ReadRunKey(Registry.CurrentUser));
                 items.AddRange(ReadRunKey(Registry.LocalMachine));
+                items.AddRange(ReadAppStartupTasks());
+            }
+            if (origins.Contains(OriginType.FileSystem))
+            {
+                items.AddRange(ReadStartupFolder(Environment.SpecialFolder.Startup, Registry.CurrentUser));
+                items.AddRange(ReadStartupFolder(Environment.SpecialFolder.CommonStartup, Registry.LocalMachine));
             }
             if (origins.Contains(OriginType.Service))
                 items.AddRange(ReadServices());
+            if (origins.Contains(OriginType.TaskScheduler))
+                items.AddRange(ReadScheduledTasks());
             return items;
+        }
+
+        /// <summary>
+        /// Windows marks a switched-off entry with an odd first byte.
+        /// </summary>
+        private static bool IsSwitchedOff(RegistryKey hive, string startupApprovedKey, string name)
+        {
+            return DalroTro.Read(hive, startupApprovedKey, name) is byte[] { Length: > 0 } mark && (mark[0] & 1) != 0;
         }
 
         private static IEnumerable<AutostartItem> ReadRunKey(RegistryKey hive)
@@ -148,8 +190,7 @@ namespace MelsaRa.StartupManager.LibEngine.Logic
             {
                 if (DalroTro.Read(hive, RunKey, name) is not string commandLine)
                     continue;
-                // Windows marks a switched-off entry with an odd first byte.
-                bool disabled = DalroTro.Read(hive, StartupApprovedRunKey, name) is byte[] { Length: > 0 } mark && (mark[0] & 1) != 0;
+                bool disabled = IsSwitchedOff(hive, StartupApprovedRunKey, name);
                 yield return new AutostartItem(OriginType.Registry, disabled ? StartupModeType.Disabled : StartupModeType.Logon, commandLine)
                 {
                     Hive = hive,
@@ -159,6 +200,116 @@ namespace MelsaRa.StartupManager.LibEngine.Logic
                     RegistryKeyPath = hive.Name + "\\" + RunKey,
                     RegistryValue = name,
                 };
+            }
+        }
+
+        private static IEnumerable<AutostartItem> ReadStartupFolder(Environment.SpecialFolder folder, RegistryKey hive)
+        {
+            var path = Environment.GetFolderPath(folder);
+            if (!Directory.Exists(path))
+                yield break;
+            foreach (var file in Directory.EnumerateFiles(path))
+            {
+                var name = Path.GetFileName(file);
+                if (name.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase))
+                    continue;
+                bool disabled = IsSwitchedOff(hive, StartupApprovedStartupFolderKey, name);
+                yield return new AutostartItem(OriginType.FileSystem, disabled ? StartupModeType.Disabled : StartupModeType.Automatic, "\"" + file + "\"")
+                {
+                    Hive = hive,
+                    SubKey = StartupApprovedStartupFolderKey,
+                    Name = name,
+                    DisplayName = Path.GetFileNameWithoutExtension(name),
+                    RegistryValue = name,
+                };
+            }
+        }
+
+        /// <summary>
+        /// One key per package family and task id, with a State of 2 or 4 when the task is on.
+        /// </summary>
+        private static IEnumerable<AutostartItem> ReadAppStartupTasks()
+        {
+            var hive = Registry.CurrentUser;
+            foreach (var family in DalroTro.GetSubKeyNames(hive, AppStartupTasksKey))
+            {
+                foreach (var taskId in DalroTro.GetSubKeyNames(hive, AppStartupTasksKey + "\\" + family))
+                {
+                    var key = AppStartupTasksKey + "\\" + family + "\\" + taskId;
+                    if (DalroTro.Read(hive, key, "State") is not int state)
+                        continue;
+                    yield return new AutostartItem(OriginType.WindowsApps, state == 2 || state == 4 ? StartupModeType.Logon : StartupModeType.Disabled, string.Empty)
+                    {
+                        Hive = hive,
+                        SubKey = key,
+                        Name = taskId,
+                        DisplayName = family.Split('_')[0],
+                        Validity = ValidityType.Unknown,
+                        RegistryKeyPath = hive.Name + "\\" + key,
+                        RegistryValue = "State",
+                    };
+                }
+            }
+        }
+
+        private static IEnumerable<AutostartItem> ReadScheduledTasks()
+        {
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "Tasks");
+            if (!Directory.Exists(folder))
+                yield break;
+            foreach (var file in Directory.EnumerateFiles(folder, "*", new EnumerationOptions { RecurseSubdirectories = true }))
+            {
+                if (ReadScheduledTask(folder, file) is AutostartItem item)
+                    yield return item;
+            }
+        }
+
+        /// <summary>
+        /// A task that runs a program; null for a file that can't be read or isn't such a task.
+        /// </summary>
+        private static AutostartItem? ReadScheduledTask(string folder, string file)
+        {
+            try
+            {
+                var task = XDocument.Load(file).Root;
+                if (task?.Name != TaskNamespace + "Task")
+                    return null;
+                var exec = task.Element(TaskNamespace + "Actions")?.Element(TaskNamespace + "Exec");
+                var command = exec?.Element(TaskNamespace + "Command")?.Value;
+                if (string.IsNullOrEmpty(command))
+                    return null;
+
+                StartupModeType mode = 0;
+                if ((bool?)task.Element(TaskNamespace + "Settings")?.Element(TaskNamespace + "Enabled") == false)
+                    mode = StartupModeType.Disabled;
+                else
+                {
+                    foreach (var trigger in task.Element(TaskNamespace + "Triggers")?.Elements() ?? Enumerable.Empty<XElement>())
+                        mode |= trigger.Name.LocalName switch
+                        {
+                            "LogonTrigger" => StartupModeType.Logon,
+                            "BootTrigger" => StartupModeType.Boot,
+                            "TimeTrigger" => StartupModeType.Time,
+                            "EventTrigger" => StartupModeType.Event,
+                            "IdleTrigger" => StartupModeType.Idle,
+                            "CalendarTrigger" when trigger.Element(TaskNamespace + "ScheduleByDay") != null => StartupModeType.Daily,
+                            "CalendarTrigger" when trigger.Element(TaskNamespace + "ScheduleByWeek") != null => StartupModeType.Weekly,
+                            "CalendarTrigger" => StartupModeType.Time,
+                            _ => 0,
+                        };
+                }
+
+                var commandLine = Environment.ExpandEnvironmentVariables(command) + " " + exec.Element(TaskNamespace + "Arguments")?.Value;
+                return new AutostartItem(OriginType.TaskScheduler, mode, commandLine)
+                {
+                    // schtasks names a task by its path under Tasks.
+                    Name = "\\" + Path.GetRelativePath(folder, file).Replace(Path.DirectorySeparatorChar, '\\'),
+                    DisplayName = Path.GetFileName(file),
+                };
+            }
+            catch
+            {
+                return null;
             }
         }
 
@@ -206,15 +357,18 @@ namespace MelsaRa.StartupManager.LibEngine.Logic
             if (Hive == null)
                 return false;
 
-            if (Origin == OriginType.Registry)
+            if (Origin == OriginType.Registry || Origin == OriginType.FileSystem)
             {
                 // StartupApproved value: first byte 2 is on, 3 is off with the time it was switched off.
                 var mark = new byte[12];
                 mark[0] = mode == StartupModeType.Disabled ? (byte)3 : (byte)2;
                 if (mode == StartupModeType.Disabled)
                     BitConverter.GetBytes(DateTime.UtcNow.ToFileTimeUtc()).CopyTo(mark, 4);
-                return DalroTro.Write(Hive, StartupApprovedRunKey, Name, mark, RegistryValueKind.Binary);
+                return DalroTro.Write(Hive, StartupApprovedKey, Name, mark, RegistryValueKind.Binary);
             }
+
+            if (Origin == OriginType.WindowsApps)
+                return DalroTro.Write(Hive, SubKey, "State", mode == StartupModeType.Disabled ? 1 : 2, RegistryValueKind.DWord);
 
             if (Origin == OriginType.Service)
             {
