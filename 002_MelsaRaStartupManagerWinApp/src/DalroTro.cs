@@ -73,13 +73,14 @@ namespace MelsaRa.StartupManager.WinApp
 
                     // Once a level doesn't exist there is nothing deeper to probe, so the path
                     // counts as writable and creating it is left to Write.
-                    if (OpenKey(rk)?.OpenSubKey(checkKey) == null)
+                    using RegistryKey baseKey = OpenKey(rk), readKey = baseKey?.OpenSubKey(checkKey);
+                    if (readKey == null)
                         break;
 
 
                     // Opening for write throws when access is denied; the catch then runs with
                     // checkKey still naming the failing level, without the trailing backslash.
-                    OpenKey(rk)?.OpenSubKey(checkKey, true);
+                    baseKey.OpenSubKey(checkKey, true)?.Dispose();
                     checkKey += "\\";
                 }
 
@@ -110,7 +111,8 @@ namespace MelsaRa.StartupManager.WinApp
             {
                 // Returns false both when the key is absent and when opening it throws, for
                 // example for lack of read rights.
-                return OpenKey(rk)?.OpenSubKey(subKey, false) != null;
+                using RegistryKey baseKey = OpenKey(rk), key = baseKey?.OpenSubKey(subKey, false);
+                return key != null;
             }
             catch
             {
@@ -125,7 +127,8 @@ namespace MelsaRa.StartupManager.WinApp
         {
             try
             {
-                return OpenKey(rk)?.OpenSubKey(subKey, false)?.GetValueNames() ?? Array.Empty<string>();
+                using RegistryKey baseKey = OpenKey(rk), key = baseKey?.OpenSubKey(subKey, false);
+                return key?.GetValueNames() ?? Array.Empty<string>();
             }
             catch
             {
@@ -140,7 +143,8 @@ namespace MelsaRa.StartupManager.WinApp
         {
             try
             {
-                return OpenKey(rk)?.OpenSubKey(subKey, false)?.GetSubKeyNames() ?? Array.Empty<string>();
+                using RegistryKey baseKey = OpenKey(rk), key = baseKey?.OpenSubKey(subKey, false);
+                return key?.GetSubKeyNames() ?? Array.Empty<string>();
             }
             catch
             {
@@ -161,7 +165,7 @@ namespace MelsaRa.StartupManager.WinApp
             {
                 // The key is opened read-only, so reading needs no write rights; a missing key or
                 // an unrecognized root gives null.
-                RegistryKey sk1 = OpenKey(rk)?.OpenSubKey(subKeyName, false);
+                using RegistryKey baseKey = OpenKey(rk), sk1 = baseKey?.OpenSubKey(subKeyName, false);
                 if (sk1 == null)
                     return null;
 
@@ -197,6 +201,7 @@ namespace MelsaRa.StartupManager.WinApp
             try
             {
                 string[] splittedSubKey = subKey.Split('\\');
+                using RegistryKey baseKey = OpenKey(rk);
                 RegistryKey sk1 = null;
 
                 string foldersString = string.Empty;
@@ -206,12 +211,14 @@ namespace MelsaRa.StartupManager.WinApp
                 foreach (string key in splittedSubKey)
                 {
                     foldersString += key;
-                    sk1 = OpenKey(rk)?.CreateSubKey(foldersString);
+                    sk1?.Dispose();
+                    sk1 = baseKey?.CreateSubKey(foldersString);
                     foldersString += "\\";
                 }
 
                 if (sk1 != null)
                 {
+                    using RegistryKey writeKey = sk1;
                     // With Unknown, SetValue infers the kind from the .NET type, so a string is
                     // stored as String and an int as DWord.
                     if (kindValue != RegistryValueKind.Unknown)
@@ -237,14 +244,16 @@ namespace MelsaRa.StartupManager.WinApp
         {
             try
             {
-                // CreateSubKey opens the key writable and creates it if absent; a null root counts
-                // as success.
-                RegistryKey sk1 = OpenKey(rk)?.CreateSubKey(subKey);
-                if (sk1 == null)
+                // Opens the key writable without creating it; a null root counts as success.
+                using RegistryKey baseKey = OpenKey(rk);
+                if (baseKey == null)
                     return true;
 
                 // Removes a value, not a subkey; DeleteValue throws for a missing value name, so
-                // that case returns false.
+                // that case returns false, as does a missing key.
+                using RegistryKey sk1 = baseKey.OpenSubKey(subKey, true);
+                if (sk1 == null)
+                    return false;
                 sk1.DeleteValue(KeyName);
                 return true;
             }
@@ -282,10 +291,11 @@ namespace MelsaRa.StartupManager.WinApp
             {
                 // The destination is created before the source is checked, so a missing source
                 // still leaves an empty destination key behind.
-                RegistryKey destinationKey = OpenKey(parentKey)?.CreateSubKey(keyNameDestination);
+                using RegistryKey baseKey = OpenKey(parentKey);
+                using RegistryKey destinationKey = baseKey?.CreateSubKey(keyNameDestination);
 
 
-                RegistryKey sourceKey = OpenKey(parentKey)?.OpenSubKey(keyNameSource);
+                using RegistryKey sourceKey = baseKey?.OpenSubKey(keyNameSource);
 
                 if (sourceKey != null && destinationKey != null)
                     return CopyKeyRecursive(sourceKey, destinationKey);
@@ -300,10 +310,11 @@ namespace MelsaRa.StartupManager.WinApp
             try
             {
                 // Each value is written back with the kind read from the source, so a DWORD stays
-                // a DWORD instead of being inferred again from the boxed object.
+                // a DWORD instead of being inferred again from the boxed object, and an expandable
+                // string keeps its variables unexpanded.
                 foreach (string valueName in sourceKey.GetValueNames())
                 {
-                    object value = sourceKey.GetValue(valueName);
+                    object value = sourceKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                     RegistryValueKind valueKind = sourceKey.GetValueKind(valueName);
                     destinationKey.SetValue(valueName, value, valueKind);
                 }
@@ -312,8 +323,8 @@ namespace MelsaRa.StartupManager.WinApp
                 // what was already copied.
                 foreach (string subKeyName in sourceKey.GetSubKeyNames())
                 {
-                    RegistryKey sourceSubKey = sourceKey.OpenSubKey(subKeyName);
-                    RegistryKey destSubKey = destinationKey.CreateSubKey(subKeyName);
+                    using RegistryKey sourceSubKey = sourceKey.OpenSubKey(subKeyName);
+                    using RegistryKey destSubKey = destinationKey.CreateSubKey(subKeyName);
 
                     if (!CopyKeyRecursive(sourceSubKey, destSubKey))
                         return false;

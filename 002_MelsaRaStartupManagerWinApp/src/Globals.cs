@@ -2,7 +2,8 @@
  * Collects application-wide constants and lookups: names used for logging and the event log, paths
  * derived from the running assembly's base directory, the temp file used for Notepad export, and
  * OS checks. The Windows version checks read the CurrentVersion key through DalroTro.Read and fall
- * back to Environment.OSVersion when that path throws. Most members are computed on each access;
+ * back to Environment.OSVersion when that path throws, and IsWindows8 also when the values are
+ * missing. Most members are computed on each access;
  * only GetStartupFolder caches its value in a private field.
  */
 using System;
@@ -130,8 +131,9 @@ namespace MelsaRa.StartupManager.WinApp
             {
                 try
                 {
-                    int? windowMajor = (int?)DalroTro.Read(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentMajorVersionNumber");
-                    int? windowsMinor = (int?)DalroTro.Read(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentMinorVersionNumber");
+                    // Windows 8 and 8.1 have no version number values, so there the OS version is used.
+                    int? windowMajor = (int?)DalroTro.Read(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentMajorVersionNumber") ?? Environment.OSVersion.Version.Major;
+                    int? windowsMinor = (int?)DalroTro.Read(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentMinorVersionNumber") ?? Environment.OSVersion.Version.Minor;
                     // Minor 2 and 3 match versions 6.2 and 6.3, which are Windows 8 and Windows
                     // 8.1.
                     return windowMajor == 6 && (windowsMinor == 3 || windowsMinor == 2);

@@ -28,6 +28,7 @@ public class ProfileItemsTests
 
         Assert.Equal(ProfileItemKey.Publisher, items.GetKeyByName("publisher"));
         Assert.Equal(ProfileItemKey.Separator, items.GetKeyByName(ProfileItems.Separator));
+        Assert.Null(items.GetKeyByName("NoSuchField"));
     }
 }
 

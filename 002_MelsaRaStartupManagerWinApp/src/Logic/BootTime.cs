@@ -40,7 +40,7 @@ namespace MelsaRa.StartupManager.WinApp.Logic
             {
                 try
                 {
-                    Microsoft.Win32.RegistryKey? registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(REGISTRY_POWER_KEY, false);
+                    using Microsoft.Win32.RegistryKey? registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(REGISTRY_POWER_KEY, false);
                     object? fwPostTimeValue = registryKey?.GetValue(REGISTRY_FWPOSTTIME_VALUE);
                     object? totalHibernateTimeValue = registryKey?.GetValue(REGISTRY_TOTALHIBERNATETIME_VALUE);
                     // Both values must exist, so if either is missing the whole duration is

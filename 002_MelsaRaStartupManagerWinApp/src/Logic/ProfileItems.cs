@@ -25,7 +25,7 @@ namespace MelsaRa.StartupManager.WinApp.Logic
             // The "-" text is mapped to the separator's name, which is null. Compare treats two
             // nulls as equal, so the first separator item matches and its key is returned.
             if (IsSeparator(name)) name = GetName(ProfileItemKey.Separator);
-            return Find(x => string.Compare(x.Name, name, true) == 0).Key;
+            return Find(x => string.Compare(x.Name, name, true) == 0)?.Key;
         }
         public string GetName(ProfileItemKey key) => Find(x => x.Key == key).Name;
         public string GetLabel(ProfileItemKey key) => Find(x => x.Key == key).Label;

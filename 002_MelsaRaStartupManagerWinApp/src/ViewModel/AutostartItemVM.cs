@@ -484,7 +484,9 @@ namespace MelsaRa.StartupManager.WinApp.ViewModel
                         }
                         else
                         {
-                            _LogoBitmap = ExtractAssociatedIcon(AutostartItem?.InstalledLocation)?.ToBitmap()?.ToBitmapImage();
+                            using var icon = ExtractAssociatedIcon(AutostartItem?.InstalledLocation);
+                            using var bitmap = icon?.ToBitmap();
+                            _LogoBitmap = bitmap?.ToBitmapImage();
                         }
 
                         if (_LogoBitmap == null)
@@ -570,9 +572,10 @@ namespace MelsaRa.StartupManager.WinApp.ViewModel
             {
                 bmp.BeginInit();
                 bmp.CacheOption = BitmapCacheOption.OnLoad;
-                var fileStream = File.Open(path, FileMode.Open, FileAccess.Read);
+                using var fileStream = File.Open(path, FileMode.Open, FileAccess.Read);
                 bmp.StreamSource = new MemoryStream();
                 fileStream.CopyTo(bmp.StreamSource);
+                bmp.StreamSource.Position = 0;
                 bmp.EndInit();
                 fileStream.Close();
                 fileStream.Dispose();
