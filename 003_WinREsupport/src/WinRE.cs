@@ -62,6 +62,7 @@ namespace WinREsupport
         {
             var wimMountDir = "";
             var wimFile = "";
+            var mounted = false;
 
             try
             {
@@ -80,6 +81,7 @@ namespace WinREsupport
                     throw new OperationCanceledException();
 
                 MountRecoveryWim(wimMountDir, wimFile, progressCallback);
+                mounted = true;
 
                 if (CancelPePrepare)
                     throw new OperationCanceledException();
@@ -130,7 +132,7 @@ namespace WinREsupport
             finally
             {
                 CancelPePrepare = false;
-                if (!string.IsNullOrWhiteSpace(wimMountDir))
+                if (mounted)
                     UnmountRecoveryWim(wimMountDir, progressCallback);
                 DismApi.Shutdown();
             }
@@ -413,7 +415,7 @@ namespace WinREsupport
             scString += $@"REG IMPORT X:\class.reg" + Environment.NewLine;
             scString += $@"REG IMPORT X:\net.reg" + Environment.NewLine;
             scString += $@"START /MIN" + Environment.NewLine;
-            scString += $"SC CREATE {ProductAgentName} binpath={ProductAgentPath} type=own" + Environment.NewLine;
+            scString += $"SC CREATE {ProductAgentName} binpath= \"{ProductAgentPath}\" type= own" + Environment.NewLine;
             scString += "NET START \"" + ProductAgentName + "\"" + Environment.NewLine;
             scString += "start /wait " + productStartPath + Environment.NewLine;
             scString += "pause"; //debugging
@@ -476,7 +478,7 @@ namespace WinREsupport
                         if (currentPartitionNumber != (uint.MaxValue))
                         {
                             RecoveryDiskNumber = currentDisk;                   
-                            yield return $@"\\.\GLOBALROOT\device\harddisk{RecoveryDiskNumber}\partition{currentPartitionNumber}{pathString}";
+                            yield return $@"\\.\GLOBALROOT\device\harddisk{RecoveryDiskNumber}\partition{currentPartitionNumber}{pathString ?? @"\Recovery\WindowsRE"}";
                         }
                     }
                   }
@@ -673,18 +675,24 @@ namespace WinREsupport
         {
             var found = false;
             DismApi.Initialize(DismLogLevel.LogErrorsWarningsInfo);
-            foreach (DismImageInfo image in DismApi.GetImageInfo(Path.Combine(winrePath, "winre.wim")))
+            try
             {
-                var reef = image.ProductVersion;
-                int buildNumber = reef.Build;
+                foreach (DismImageInfo image in DismApi.GetImageInfo(Path.Combine(winrePath, "winre.wim")))
+                {
+                    var reef = image.ProductVersion;
+                    int buildNumber = reef.Build;
 
-                if (buildNumber == GetWindowsVersion()?.Build)
-                { 
-                    found = true;
-                    break;
+                    if (buildNumber == GetWindowsVersion()?.Build)
+                    { 
+                        found = true;
+                        break;
+                    }
                 }
             }
-            DismApi.Shutdown();
+            finally
+            {
+                DismApi.Shutdown();
+            }
             return found;
         }
 

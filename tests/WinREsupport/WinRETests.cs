@@ -103,7 +103,7 @@ public class WinRETests : IDisposable
         Assert.Equal(new[]
         {
             @"REG IMPORT X:\product.reg", @"REG IMPORT X:\class.reg", @"REG IMPORT X:\net.reg", "START /MIN",
-            @"SC CREATE ProductAgent binpath=x:\OOD\agent.exe type=own", "NET START \"ProductAgent\"", @"start /wait x:\OOD\start.exe", "pause",
+            @"SC CREATE ProductAgent binpath= ""x:\OOD\agent.exe"" type= own", "NET START \"ProductAgent\"", @"start /wait x:\OOD\start.exe", "pause",
         }, File.ReadAllLines("start.cmd"));
     }
 
