@@ -83,9 +83,9 @@ public static class Helper
     /// <returns>Data from the value</returns>
     public static object? GetProductProperty(string property)
     {
-        // Both keys are opened up front; neither is closed in this method.
-        RegistryKey? defragKeyX64 = Registry.LocalMachine.OpenSubKey(DefragBaseRegKey + @"\{372806CA-AE32-4A49-9CC1-EF9E3AB28D5C}");
-        RegistryKey? defragKeyX32 = Registry.LocalMachine.OpenSubKey(DefragBaseRegKey + @"\{1262E82C-9C97-4EF8-872F-60CC38AEA7CB}");
+        // Both keys are opened up front and closed when the method returns.
+        using RegistryKey? defragKeyX64 = Registry.LocalMachine.OpenSubKey(DefragBaseRegKey + @"\{372806CA-AE32-4A49-9CC1-EF9E3AB28D5C}");
+        using RegistryKey? defragKeyX32 = Registry.LocalMachine.OpenSubKey(DefragBaseRegKey + @"\{1262E82C-9C97-4EF8-872F-60CC38AEA7CB}");
 
         //If x32 on x64, and defrag installed as x32, do not read from x64 key
         if (defragKeyX32 != null)
@@ -108,7 +108,8 @@ public static class Helper
 
         // The version key path is built from the edition, so a null edition yields a path ending
         // in the "29" key itself; a missing key throws NullReferenceException here.
-        return Registry.LocalMachine.OpenSubKey(DefragBaseRegKey + @"\29\" + edition)!.GetValue(property);
+        using RegistryKey versionKey = Registry.LocalMachine.OpenSubKey(DefragBaseRegKey + @"\29\" + edition)!;
+        return versionKey.GetValue(property);
     }
 
 
@@ -120,7 +121,8 @@ public static class Helper
     public static object? GetProductGlobalProperty(string property)
     {
         // Throws when the base key is absent instead of returning null.
-        return Registry.LocalMachine.OpenSubKey(DefragBaseRegKey)!.GetValue(property);
+        using RegistryKey globalKey = Registry.LocalMachine.OpenSubKey(DefragBaseRegKey)!;
+        return globalKey.GetValue(property);
     }
 
     /// <summary>
