@@ -276,7 +276,8 @@ namespace MelsaRa.StartupManager.WinApp
                 if (!CopyKey(parentKey, subKey, newSubKey))
                     return false;
 
-                OpenKey(parentKey)?.DeleteSubKeyTree(subKey);
+                using RegistryKey baseKey = OpenKey(parentKey);
+                baseKey?.DeleteSubKeyTree(subKey);
                 return true;
             }
             catch
