@@ -1,7 +1,7 @@
 /*
  * Collects application-wide constants and lookups: names used for logging and the event log, paths
  * derived from the running assembly's base directory, the temp file used for Notepad export, and
- * OS checks. The Windows version checks read the CurrentVersion key through DalroTro.Read and fall
+ * OS checks. The Windows version checks read the CurrentVersion key through RegistryHelper.Read and fall
  * back to Environment.OSVersion when that path throws, and IsWindows8 also when the values are
  * missing. Most members are computed on each access;
  * only GetStartupFolder caches its value in a private field.
@@ -110,8 +110,8 @@ namespace MelsaRa.StartupManager.WinApp
                     // A missing value casts to null and compares false, because Read returns null
                     // rather than throwing; the catch below runs only when a stored value isn't an
                     // int and the cast throws.
-                    int? windowMajor = (int?)DalroTro.Read(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentMajorVersionNumber");
-                    int? windowsMinor = (int?)DalroTro.Read(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentMinorVersionNumber");
+                    int? windowMajor = (int?)RegistryHelper.Read(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentMajorVersionNumber");
+                    int? windowsMinor = (int?)RegistryHelper.Read(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentMinorVersionNumber");
                     // Windows 10 and Windows 11 both report major 10 and minor 0, so both count as
                     // true here.
                     return windowMajor == 10 && windowsMinor == 0;
@@ -132,8 +132,8 @@ namespace MelsaRa.StartupManager.WinApp
                 try
                 {
                     // Windows 8 and 8.1 have no version number values, so there the OS version is used.
-                    int? windowMajor = (int?)DalroTro.Read(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentMajorVersionNumber") ?? Environment.OSVersion.Version.Major;
-                    int? windowsMinor = (int?)DalroTro.Read(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentMinorVersionNumber") ?? Environment.OSVersion.Version.Minor;
+                    int? windowMajor = (int?)RegistryHelper.Read(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentMajorVersionNumber") ?? Environment.OSVersion.Version.Major;
+                    int? windowsMinor = (int?)RegistryHelper.Read(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentMinorVersionNumber") ?? Environment.OSVersion.Version.Minor;
                     // Minor 2 and 3 match versions 6.2 and 6.3, which are Windows 8 and Windows
                     // 8.1.
                     return windowMajor == 6 && (windowsMinor == 3 || windowsMinor == 2);

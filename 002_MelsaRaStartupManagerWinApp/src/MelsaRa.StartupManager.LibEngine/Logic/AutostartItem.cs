@@ -2,7 +2,7 @@
  * One autostart entry and the engine's sources of them: the Run keys and the Startup folders of
  * HKCU and HKLM, whose entries are switched off through Windows' own StartupApproved marks, the
  * startup tasks of packaged apps, the services and the scheduled tasks' definition files. A change
- * of the startup mode or a delete is written straight back through DalroTro.
+ * of the startup mode or a delete is written straight back through RegistryHelper.
  */
 using System;
 using System.Collections.Generic;
@@ -93,7 +93,7 @@ namespace MelsaRa.StartupManager.LibEngine.Logic
         public bool IsEnabled => Origin == OriginType.TaskScheduler
             ? !StartupMode.HasFlag(StartupModeType.Disabled)
             : IsRegistryEntry ? StartupMode == StartupModeType.Logon : StartupMode == StartupModeType.Automatic;
-        public bool CanChangeState => Hive != null && DalroTro.CheckWriteAccess(Hive, SubKey);
+        public bool CanChangeState => Hive != null && RegistryHelper.CheckWriteAccess(Hive, SubKey);
 
         /// <summary>
         /// Setting it writes the new mode; the value changes only when that succeeded.
@@ -121,10 +121,10 @@ namespace MelsaRa.StartupManager.LibEngine.Logic
         {
             if (Hive == null || (Origin != OriginType.Registry && Origin != OriginType.FileSystem))
                 return false;
-            if (Origin == OriginType.Registry ? !DalroTro.DeleteKey(Hive, SubKey, Name) : !DeleteFile(InstalledLocation))
+            if (Origin == OriginType.Registry ? !RegistryHelper.DeleteKey(Hive, SubKey, Name) : !DeleteFile(InstalledLocation))
                 return false;
-            if (DalroTro.Read(Hive, StartupApprovedKey, Name) != null)
-                DalroTro.DeleteKey(Hive, StartupApprovedKey, Name);
+            if (RegistryHelper.Read(Hive, StartupApprovedKey, Name) != null)
+                RegistryHelper.DeleteKey(Hive, StartupApprovedKey, Name);
             return true;
         }
 
@@ -181,14 +181,14 @@ namespace MelsaRa.StartupManager.LibEngine.Logic
         /// </summary>
         private static bool IsSwitchedOff(RegistryKey hive, string startupApprovedKey, string name)
         {
-            return DalroTro.Read(hive, startupApprovedKey, name) is byte[] { Length: > 0 } mark && (mark[0] & 1) != 0;
+            return RegistryHelper.Read(hive, startupApprovedKey, name) is byte[] { Length: > 0 } mark && (mark[0] & 1) != 0;
         }
 
         private static IEnumerable<AutostartItem> ReadRunKey(RegistryKey hive)
         {
-            foreach (var name in DalroTro.GetValueNames(hive, RunKey))
+            foreach (var name in RegistryHelper.GetValueNames(hive, RunKey))
             {
-                if (DalroTro.Read(hive, RunKey, name) is not string commandLine)
+                if (RegistryHelper.Read(hive, RunKey, name) is not string commandLine)
                     continue;
                 bool disabled = IsSwitchedOff(hive, StartupApprovedRunKey, name);
                 yield return new AutostartItem(OriginType.Registry, disabled ? StartupModeType.Disabled : StartupModeType.Logon, commandLine)
@@ -231,12 +231,12 @@ namespace MelsaRa.StartupManager.LibEngine.Logic
         private static IEnumerable<AutostartItem> ReadAppStartupTasks()
         {
             var hive = Registry.CurrentUser;
-            foreach (var family in DalroTro.GetSubKeyNames(hive, AppStartupTasksKey))
+            foreach (var family in RegistryHelper.GetSubKeyNames(hive, AppStartupTasksKey))
             {
-                foreach (var taskId in DalroTro.GetSubKeyNames(hive, AppStartupTasksKey + "\\" + family))
+                foreach (var taskId in RegistryHelper.GetSubKeyNames(hive, AppStartupTasksKey + "\\" + family))
                 {
                     var key = AppStartupTasksKey + "\\" + family + "\\" + taskId;
-                    if (DalroTro.Read(hive, key, "State") is not int state)
+                    if (RegistryHelper.Read(hive, key, "State") is not int state)
                         continue;
                     yield return new AutostartItem(OriginType.WindowsApps, state == 2 || state == 4 ? StartupModeType.Logon : StartupModeType.Disabled, string.Empty)
                     {
@@ -316,21 +316,21 @@ namespace MelsaRa.StartupManager.LibEngine.Logic
         private static IEnumerable<AutostartItem> ReadServices()
         {
             var hive = Registry.LocalMachine;
-            foreach (var name in DalroTro.GetSubKeyNames(hive, ServicesKey))
+            foreach (var name in RegistryHelper.GetSubKeyNames(hive, ServicesKey))
             {
                 var key = ServicesKey + "\\" + name;
-                if (DalroTro.Read(hive, key, "ImagePath") is not string imagePath)
+                if (RegistryHelper.Read(hive, key, "ImagePath") is not string imagePath)
                     continue;
-                var start = DalroTro.Read(hive, key, "Start") as int? ?? -1;
+                var start = RegistryHelper.Read(hive, key, "Start") as int? ?? -1;
                 var mode = start >= 0 && start < ServiceStartModes.Length ? ServiceStartModes[start] : StartupModeType.Disabled;
-                if (mode == StartupModeType.Automatic && DalroTro.Read(hive, key, "DelayedAutostart") as int? == 1)
+                if (mode == StartupModeType.Automatic && RegistryHelper.Read(hive, key, "DelayedAutostart") as int? == 1)
                     mode |= StartupModeType.Delayed;
                 yield return new AutostartItem(OriginType.Service, mode, ExpandServicePath(imagePath))
                 {
                     Hive = hive,
                     SubKey = key,
                     Name = name,
-                    DisplayName = DalroTro.Read(hive, key, "DisplayName") as string ?? name,
+                    DisplayName = RegistryHelper.Read(hive, key, "DisplayName") as string ?? name,
                     RegistryKeyPath = hive.Name + "\\" + key,
                     RegistryValue = "ImagePath",
                 };
@@ -364,18 +364,18 @@ namespace MelsaRa.StartupManager.LibEngine.Logic
                 mark[0] = mode == StartupModeType.Disabled ? (byte)3 : (byte)2;
                 if (mode == StartupModeType.Disabled)
                     BitConverter.GetBytes(DateTime.UtcNow.ToFileTimeUtc()).CopyTo(mark, 4);
-                return DalroTro.Write(Hive, StartupApprovedKey, Name, mark, RegistryValueKind.Binary);
+                return RegistryHelper.Write(Hive, StartupApprovedKey, Name, mark, RegistryValueKind.Binary);
             }
 
             if (Origin == OriginType.WindowsApps)
-                return DalroTro.Write(Hive, SubKey, "State", mode == StartupModeType.Disabled ? 1 : 2, RegistryValueKind.DWord);
+                return RegistryHelper.Write(Hive, SubKey, "State", mode == StartupModeType.Disabled ? 1 : 2, RegistryValueKind.DWord);
 
             if (Origin == OriginType.Service)
             {
                 int start = Array.IndexOf(ServiceStartModes, mode & ~StartupModeType.Delayed);
                 return start >= 0
-                    && DalroTro.Write(Hive, SubKey, "Start", start, RegistryValueKind.DWord)
-                    && DalroTro.Write(Hive, SubKey, "DelayedAutostart", mode.HasFlag(StartupModeType.Delayed) ? 1 : 0, RegistryValueKind.DWord);
+                    && RegistryHelper.Write(Hive, SubKey, "Start", start, RegistryValueKind.DWord)
+                    && RegistryHelper.Write(Hive, SubKey, "DelayedAutostart", mode.HasFlag(StartupModeType.Delayed) ? 1 : 0, RegistryValueKind.DWord);
             }
 
             return false;

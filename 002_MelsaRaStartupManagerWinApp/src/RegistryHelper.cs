@@ -14,7 +14,7 @@ using MelsaRa.Shared.Lib.Base.Logging;
 
 namespace MelsaRa.StartupManager.WinApp
 {
-    static class DalroTro
+    static class RegistryHelper
     {
         /// <summary>
         /// The outer key is the root hive passed by callers; the inner key is either a full subkey
