@@ -11,18 +11,18 @@ using System.Windows.Threading;
 
 namespace MelsaRa.StartupManager.WinApp.Configuration
 {
-    internal record struct NewStruct(OriginType Registry, bool Item2)
+    internal record struct OriginFlag(OriginType Origin, bool Flag)
     {
-        public OriginType Registry { readonly get; set; } = Registry;
-        public bool Item2 { readonly get; set; } = Item2;
-        public static implicit operator (OriginType, bool)(NewStruct value)
+        public OriginType Origin { readonly get; set; } = Origin;
+        public bool Flag { readonly get; set; } = Flag;
+        public static implicit operator (OriginType, bool)(OriginFlag value)
         {
-            return (value.Registry, value.Item2);
+            return (value.Origin, value.Flag);
         }
 
-        public static implicit operator NewStruct((OriginType, bool) value)
+        public static implicit operator OriginFlag((OriginType, bool) value)
         {
-            return new NewStruct(value.Item1, value.Item2);
+            return new OriginFlag(value.Item1, value.Item2);
         }
     }
 }
