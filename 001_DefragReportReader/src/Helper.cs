@@ -52,8 +52,6 @@ public static class Helper
     /// <returns>Language of registry key 'InstalledProductLanguage'</returns>
     public static string? GetLanguage()
     {
-        RegistryKey? defragKeyX64 = null;
-
         try
         {
             // GetProductProperty can return null, in which case Equals throws and the catch falls
@@ -65,10 +63,6 @@ public static class Helper
         catch
         {
             //nothing
-        }
-        finally
-        {
-            defragKeyX64?.Close();
         }
 
         // Reached only when reading the language failed, so callers always get a culture name,
