@@ -206,8 +206,8 @@ namespace WinREsupport
         public Guid PrepareWinRE() // returns the new boot entry id
         {
             File.Copy(@"C:\Windows\Boot\DVD\EFI\boot.sdi", "c:\\" + productShort + "\\boot.sdi", true);
-            Guid pEBootEntry = Guid.NewGuid();
-            Guid boostSdiDev = Guid.NewGuid();
+            Guid peBootEntry = Guid.NewGuid();
+            Guid bootSdiDevice = Guid.NewGuid();
 
             BcdStore.StaticScope = new ManagementScope(@"root\WMI");
             var store = new BcdStore("");
@@ -217,32 +217,32 @@ namespace WinREsupport
             store.EnumerateObjects(269484034U, out objs);
             BcdStoreAccessor accessor;
             ManagementBaseObject obj;
-            store.CreateObject($"{{{pEBootEntry.ToString()}}}", 270532611U, out obj);
-            store.CreateObject($"{{{boostSdiDev.ToString()}}}", 805306368U, out obj); // BcdDevice.ObjectType.RamdiskDeviceObject
+            store.CreateObject($"{{{peBootEntry}}}", 270532611U, out obj);
+            store.CreateObject($"{{{bootSdiDevice}}}", 805306368U, out obj); // BcdDevice.ObjectType.RamdiskDeviceObject
 
 
 
-            accessor = new BcdStoreAccessor(boostSdiDev);
+            accessor = new BcdStoreAccessor(bootSdiDevice);
             accessor.SetPartitionDevice(0x31000003, 2, "", @"\DosDevices\C:");
             accessor.SetString(0x32000004, @"\" + productShort + "\\boot.sdi");
 
 
 
-            accessor = new BcdStoreAccessor(pEBootEntry);
-            accessor.SetFileDevice(0x11000001, 4, "{" + boostSdiDev.ToString() + "}", $@"\{productShort}\{productShort}.wim", 2, "", @"\DosDevices\C:");
+            accessor = new BcdStoreAccessor(peBootEntry);
+            accessor.SetFileDevice(0x11000001, 4, "{" + bootSdiDevice + "}", $@"\{productShort}\{productShort}.wim", 2, "", @"\DosDevices\C:");
             if (IsWindowsUEFI())
                 accessor.SetString(0x12000002, @"\windows\system32\winload.efi");
             else
                 accessor.SetString(0x12000002, @"\windows\system32\winload.exe");
 
             accessor.SetString(0x12000004, productShort); // description
-            accessor.SetFileDevice(0x21000001, 4, "{" + boostSdiDev.ToString() + "}", $@"\{productShort}\{productShort}.wim", 2, "", @"\DosDevices\C:");
+            accessor.SetFileDevice(0x21000001, 4, "{" + bootSdiDevice + "}", $@"\{productShort}\{productShort}.wim", 2, "", @"\DosDevices\C:");
             accessor.SetString(0x22000002, @"\windows");
             accessor.SetInteger(0x25000020, 0);
             accessor.SetBoolean(0x26000010, true);
             accessor.SetBoolean(0x26000022, true);
 
-            return pEBootEntry;
+            return peBootEntry;
         }
 
         public static bool CopyAdditionalSystemDlls(string wimMountDir)
@@ -554,7 +554,7 @@ namespace WinREsupport
             }
             if (invalid)
             {
-                for (uint currentPartitionNumber = (uint)(0); currentPartitionNumber <= 9; currentPartitionNumber++)
+                for (uint currentPartitionNumber = 0; currentPartitionNumber <= 9; currentPartitionNumber++)
                 {
                     if (!fallback || File.Exists($@"\\.\GLOBALROOT\device\harddisk{RecoveryDiskNumber}\partition{currentPartitionNumber}\Recovery\WindowsRE\winre.wim"))
                     {
@@ -583,7 +583,7 @@ namespace WinREsupport
 
             var diskpartScriptPath = Path.Combine(Path.GetTempPath(), "diskpart.txt");
             
-            var diskpat = 
+            var diskpartScript = 
                 @"select vol c" + Environment.NewLine +
                 @"shrink desired=2000 minimum=2000" + Environment.NewLine +
                 @"create partition primary" + Environment.NewLine +
@@ -592,7 +592,7 @@ namespace WinREsupport
                 @"set id=""de94bba4-06d1-4d40-a16a-bfd50179d6ac""" + Environment.NewLine +
                 @"gpt attributes=0x8000000000000001" + Environment.NewLine;
 
-            File.WriteAllText(diskpartScriptPath, diskpat);
+            File.WriteAllText(diskpartScriptPath, diskpartScript);
 
             var diskpartInfo = new ProcessStartInfo("diskpart.exe");
             diskpartInfo.ArgumentList.Add("/s");
@@ -605,25 +605,25 @@ namespace WinREsupport
 
         private static VirtualDiskSupport MountVirtualDisk(string filename, string mountpoint)
         {
-            VirtualDiskSupport v = new VirtualDiskSupport();
+            VirtualDiskSupport virtualDisk = new VirtualDiskSupport();
 
-            v.AttachVirtualDisk(filename);
-            var s = v.FindVirtualDiskVolumePath();
-            if (!String.IsNullOrWhiteSpace(s))
+            virtualDisk.AttachVirtualDisk(filename);
+            var volumePath = virtualDisk.FindVirtualDiskVolumePath();
+            if (!String.IsNullOrWhiteSpace(volumePath))
             {
-                v.MountVirtualDiskToDriveLetter(s, mountpoint);
+                virtualDisk.MountVirtualDiskToDriveLetter(volumePath, mountpoint);
             }
 
-            return v;
+            return virtualDisk;
         }
 
         public static void RestoreWinREusingISO(string isoPath)
         {
             var success = false;
-            VirtualDiskSupport v = null;
+            VirtualDiskSupport virtualDisk = null;
             try
             {
-                v = MountVirtualDisk(isoPath, @"X:\");
+                virtualDisk = MountVirtualDisk(isoPath, @"X:\");
 
                 
 
@@ -651,7 +651,7 @@ namespace WinREsupport
                     }
                     DismApi.Shutdown();
                 }
-                v?.DetachVirtualDisk();
+                virtualDisk?.DetachVirtualDisk();
 
             }
         }
@@ -679,8 +679,7 @@ namespace WinREsupport
             {
                 foreach (DismImageInfo image in DismApi.GetImageInfo(Path.Combine(winrePath, "winre.wim")))
                 {
-                    var reef = image.ProductVersion;
-                    int buildNumber = reef.Build;
+                    int buildNumber = image.ProductVersion.Build;
 
                     if (buildNumber == GetWindowsVersion()?.Build)
                     { 
