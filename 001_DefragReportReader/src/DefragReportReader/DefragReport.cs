@@ -138,15 +138,15 @@ namespace DefragReportReader
         static public Extensions FromReader(BinaryReader reader)
         {
             Extensions extensions = new Extensions();
-            var elc = reader.ReadUInt32();
-            for (int i = 0; i < elc; i++)
+            var extensionCount = reader.ReadUInt32();
+            for (int i = 0; i < extensionCount; i++)
             {
                 var e = Extension.FromReader(reader);
                 extensions.ExtensionList.Add(e);
             }
 
-            var pelc = reader.ReadUInt32();
-            for (int i = 0; i < pelc; i++)
+            var packedExtensionCount = reader.ReadUInt32();
+            for (int i = 0; i < packedExtensionCount; i++)
             {
                 var e = PackedExtension.FromReader(reader);
                 extensions.PackedExtensionList.Add(e);

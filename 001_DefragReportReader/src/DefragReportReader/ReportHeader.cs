@@ -38,8 +38,7 @@ namespace DefragReportReader
             header.GuidMachine = reader.ReadGuid();
 
             var volGuidCount = reader.ReadUInt32();
-            // The cast to uint keeps the comparison unsigned, matching the count's type.
-            for (int i = 0; (uint)i < volGuidCount; i++)
+            for (int i = 0; i < volGuidCount; i++)
             {
                 var volGuid = reader.ReadGuid();
                 header.VolumeGuids.Add(volGuid);

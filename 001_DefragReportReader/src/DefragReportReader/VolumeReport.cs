@@ -68,8 +68,8 @@ namespace DefragReportReader
             volReport.DefragAction = reader.ReadUInt32();
             // Count of the action records that end this volume's data; the next volume starts
             // right after the last one.
-            var acc = reader.ReadUInt32();
-            for (int i = 0; i < acc; i++)
+            var actionCount = reader.ReadUInt32();
+            for (int i = 0; i < actionCount; i++)
             {
                 var ac = VolumeAction.FromReader(reader);
                 volReport.VolumeActions.Add(ac);
