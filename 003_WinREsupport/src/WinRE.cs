@@ -213,12 +213,10 @@ namespace WinREsupport
             var store = new BcdStore("");
 
 
-            ManagementBaseObject[] objs;
-            store.EnumerateObjects(269484034U, out objs);
+            store.EnumerateObjects(269484034U, out _);
             BcdStoreAccessor accessor;
-            ManagementBaseObject obj;
-            store.CreateObject($"{{{peBootEntry}}}", 270532611U, out obj);
-            store.CreateObject($"{{{bootSdiDevice}}}", 805306368U, out obj); // BcdDevice.ObjectType.RamdiskDeviceObject
+            store.CreateObject($"{{{peBootEntry}}}", 270532611U, out _);
+            store.CreateObject($"{{{bootSdiDevice}}}", 805306368U, out _); // BcdDevice.ObjectType.RamdiskDeviceObject
 
 
 
