@@ -577,8 +577,6 @@ namespace MelsaRa.StartupManager.WinApp.ViewModel
                 fileStream.CopyTo(bmp.StreamSource);
                 bmp.StreamSource.Position = 0;
                 bmp.EndInit();
-                fileStream.Close();
-                fileStream.Dispose();
                 bmp.StreamSource.Close();
                 bmp.StreamSource.Dispose();
             }
